@@ -161,7 +161,7 @@ namespace GarleVik
 					Thread.Sleep(m_newFileIntvl);
 					if (m_iXfrQueue == null)
 					{
-						if (errCnt == 10)
+						if (++errCnt == 10)
 						{
 							LogMessage(EntryPtMsgType.ERROR_MSG, "XfrQueue is not initialized. MelletorBin Service failed.");
 							StopImportMonitor();
@@ -609,7 +609,7 @@ namespace GarleVik
 		{
 			try
 			{
-				XmlNodeList trackNodeList = xmlNode.SelectNodes("//ns:XML/ns:Track", nsMgr);
+				XmlNodeList trackNodeList = xmlNode.SelectNodes("ns:Track", nsMgr);
 				for(int i = 0; i < trackNodeList.Count; i++)
 				{
 					string strTrackNumber	= trackNodeList[i].Attributes["TrackNumber"].Value;
@@ -1027,7 +1027,7 @@ namespace GarleVik
 				}
 
 				//also move the file "fileName" (X.edl in above example) to the destination folder, return result to caller
-				int fileIndex = fileName.LastIndexOf('\\');
+				int fileIndex = fileName.LastIndexOf(Path.DirectorySeparatorChar);
 				string newEdlFile = strFolder + "\\" + fileName.Substring(fileIndex+1, fileName.Length-fileIndex-1);
 				try
 				{
@@ -1047,7 +1047,7 @@ namespace GarleVik
 
 		private static bool IsPathInFolder(string folder, string path)
 		{
-			string baseFull = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+			string baseFull = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string full = Path.GetFullPath(path);
 			return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
 		}
@@ -1284,7 +1284,7 @@ namespace GarleVik
 			for (int i=0; i<files.Length; i++) 
 			{
 				FileInfo fi = new FileInfo(files[i]);
-				if (fi.Extension != "edl")
+				if (fi.Extension != ".edl")
 					continue;
 
 				if (fi.CreationTime > m_lastCreateTime)

@@ -23,7 +23,7 @@ namespace GrassValley.Mseries.MediaMgr
 	public class MediaMgrClass : IMediaMgr
 	{
 		public const string AssetXmlFile = "asset.xml";
-		private const string UmlPrefix = "edl/cmf//local/";
+		public const string UmlPrefix = "edl/cmf//local/";
 		private string m_videoStandard;
 
 		public MediaMgrClass(string videoStandard)
@@ -36,7 +36,7 @@ namespace GrassValley.Mseries.MediaMgr
 			return string.Format("{0}\\media\\{1}", volume, bin);
 		}
 
-		public static string GetAssetFolder(string volume, string bin, string name)
+		private static string GetAssetFolder(string volume, string bin, string name)
 		{
 			return string.Format("{0}\\{1}.cmf\\", GetBinFolder(volume, bin), name);
 		}
@@ -48,7 +48,7 @@ namespace GrassValley.Mseries.MediaMgr
 			return new string[] {volumeAndBin.Substring(0, idx), volumeAndBin.Substring(idx+1)};
 		}
 
-		private static string GetAssetFolder(string assetUml)
+		public static string GetAssetFolder(string assetUml)
 		{
 			string path = assetUml.Substring(UmlPrefix.Length);
 			int idx = path.LastIndexOf('/');

@@ -69,10 +69,8 @@ namespace GrassValley.Mseries.TransferQueue
 		private void ImportClip(string sourceFile, string targetClip)
 		{
 			long fields = new FileInfo(sourceFile).Length;
-			int idx = targetClip.LastIndexOf('/');
-			int binIdx = targetClip.LastIndexOf('/', idx-1);
-			string clipName = targetClip.Substring(idx+1);
-			string folder = MediaMgrClass.GetAssetFolder(targetClip.Substring(0, binIdx), targetClip.Substring(binIdx+1, idx-binIdx-1), clipName);
+			string clipName = targetClip.Substring(targetClip.LastIndexOf('/')+1);
+			string folder = MediaMgrClass.GetAssetFolder(MediaMgrClass.UmlPrefix + targetClip);
 			string mediaFile = folder + sourceFile.Substring(sourceFile.LastIndexOfAny(new char[] {'\\', '/'})+1);
 			string indexFile = folder + clipName + "_index.idx";
 

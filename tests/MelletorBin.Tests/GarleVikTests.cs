@@ -100,20 +100,56 @@ namespace MelletorBin.Tests
 			using (TestService t = new TestService())
 			{
 				string seen = t.WriteFile("Seen.edl", BlackEdl);
+				File.SetLastWriteTime(seen, DateTime.Today);
 				GarleVik.GarleVik service = t.Create(new XfrQueueClass(), 1000);
 				Thread.Sleep(100);
 				t.WriteFile("New.edl", BlackEdl);
 				string other = t.WriteFile("New.txt", BlackEdl);
 				string old = t.WriteFile("Old.edl", BlackEdl);
 				File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+				File.SetLastWriteTime(t.WriteFile("Twin.edl", BlackEdl), DateTime.Today);	//created in the clock tick of Seen.edl
 
 				service.FindNewFiles();
 				Assert.False(File.Exists(old));
-				Assert.True(TestService.WaitUntil(() => Directory.Exists(t.AssetFolder("default", "New"))));
+				Assert.True(TestService.WaitUntil(() => Directory.Exists(t.AssetFolder("default", "New")) && Directory.Exists(t.AssetFolder("default", "Twin"))));
 				Thread.Sleep(1000);
 				Assert.True(File.Exists(seen));
 				Assert.True(File.Exists(other));
 				Assert.False(Directory.Exists(t.AssetFolder("default", "Seen")));
+
+				File.SetLastWriteTime(t.WriteFile("Older.edl", BlackEdl), DateTime.Now.AddDays(-2));
+				TextWriter stdout = Console.Out;
+				Console.SetOut(new EdlOnPurge(t));
+				try
+				{
+					service.FindNewFiles();
+				}
+				finally
+				{
+					Console.SetOut(stdout);
+				}
+				service.FindNewFiles();
+				Assert.True(TestService.WaitUntil(() => Directory.Exists(t.AssetFolder("default", "Late"))));
+			}
+		}
+
+		//an EDL that arrives while a look at the folder purges an old one
+		private class EdlOnPurge : StringWriter
+		{
+			private TestService m_test;
+
+			public EdlOnPurge(TestService test)
+			{
+				m_test = test;
+			}
+
+			public override void WriteLine(string value)
+			{
+				if (value.Contains("Purged import file"))
+				{
+					Thread.Sleep(100);	//past the coarse clock of file times
+					m_test.WriteFile("Late.edl", BlackEdl);
+				}
 			}
 		}
 

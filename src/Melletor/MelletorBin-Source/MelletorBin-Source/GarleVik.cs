@@ -190,7 +190,7 @@ namespace GarleVik
 		public void FindNewFiles()
 		{
 			int localDoneFilesCnt = m_doneFiles.Count;
-			string [] localDoneFiles = null;
+			string [] localDoneFiles = new string[0];
 			DateTime lastFileCreateTime = m_lastCreateTime;
 			string lastFileCreateName = m_lastCreateFile;
 		
@@ -201,6 +201,7 @@ namespace GarleVik
 				m_doneFiles.Clear();
 			}
 
+			DateTime listTime = DateTime.Now;	//a file created after the listing is newer than this
 			string [] files = Directory.GetFiles(m_sourceBin);
 			bool foundNewFile = false;
 			for (int i=0; i< files.Length; i++)
@@ -275,7 +276,7 @@ namespace GarleVik
 
 				if (! foundNewFile) 
 				{
-					m_lastCreateTime = DateTime.Now;
+					m_lastCreateTime = listTime;
 				}
 			}	//end of for
 		}
@@ -1275,10 +1276,11 @@ namespace GarleVik
 
 		private void GetLastCreatedFileInfo()
 		{
+			DateTime listTime = DateTime.Now;
 			string [] files = Directory.GetFiles(m_sourceBin);
 			if (files.Length == 0)
 			{
-				m_lastCreateTime = DateTime.Now;
+				m_lastCreateTime = listTime;
 				return;
 			}
 			for (int i=0; i<files.Length; i++) 

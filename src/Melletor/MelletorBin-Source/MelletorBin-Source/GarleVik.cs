@@ -861,11 +861,11 @@ namespace GarleVik
 			if (mediaSegmentNode.Attributes["FileName"] != null)
 			{
 				string oldFileName = mediaSegmentNode.Attributes["FileName"].Value;
-				string[] t1 = oldFileName.Split("\\".ToCharArray());
-				string t2 = t1[t1.Length-1];
-				int index1 = t2.LastIndexOf('.');
+				string[] filePathParts = oldFileName.Split("\\".ToCharArray());
+				string fileName = filePathParts[filePathParts.Length-1];
+				int index1 = fileName.LastIndexOf('.');
 
-				string newFileName = t2.Substring(0, index1) + "_" + index + t2.Substring(index1, t2.Length-index1);
+				string newFileName = fileName.Substring(0, index1) + "_" + index + fileName.Substring(index1, fileName.Length-index1);
 				string strNewFilePath = newFilePath + newFileName;
 				
 				//NOTE: a media file could be shared among multiple clips. If so, we don't need to dup it.
@@ -891,8 +891,8 @@ namespace GarleVik
 			if (mediaSegmentNode.Attributes["IndexFileName"] != null)
 			{
 				string oldIndexFileName = mediaSegmentNode.Attributes["IndexFileName"].Value;
-				string[] tmp1 = oldIndexFileName.Split("\\".ToCharArray());
-				string indexFileName = tmp1[tmp1.Length-1];
+				string[] indexFilePathParts = oldIndexFileName.Split("\\".ToCharArray());
+				string indexFileName = indexFilePathParts[indexFilePathParts.Length-1];
 				int index1 = indexFileName.LastIndexOf('.');
 				string strIndexFileName = indexFileName.Substring(0, index1);
 				int index2 = strIndexFileName.LastIndexOf('_');

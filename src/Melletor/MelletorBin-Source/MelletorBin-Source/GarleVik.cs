@@ -421,7 +421,6 @@ namespace GarleVik
 				{
 					throw new Exception(string.Format("The file {0} is not a valid EDL file", edlFileName));
 				}
-				int movieLen = -1;
 				
 				int elementFileIndex		= 0;
 				int elementBeginMarker	= 0;
@@ -458,8 +457,6 @@ namespace GarleVik
 						{
 							movieInTimecode = trackIn;
 							movieOutTimecode = trackOut;
-
-							movieLen = elementEndMarker - elementBeginMarker;
 						}
 						
 						if ( ! IsMediaFile((string)elementFiles[elementFileIndex.ToString()]) )
@@ -533,7 +530,6 @@ namespace GarleVik
 
 				object [] attrs = (object []) m_iMediaMgr.GetProperty(newAssetUML, "dropFrame+videoFormatStr");
 				bool dropFrame = (bool) attrs[0];
-				string videoStd = (string) attrs[1];
 
 
 				ISimpleEditor movieEditor = m_iMediaMgr.CreateEditor(newAssetUML);
@@ -798,7 +794,6 @@ namespace GarleVik
 						long numSegments = Convert.ToInt32(tmpTrackNode.Attributes["NumSegments"].Value);
 						long trackLength = Convert.ToInt32(tmpTrackNode.Attributes["TrackLength"].Value);
 							
-						XmlNodeList segNodes = tmpTrackNode.SelectNodes("ns:Segment", nsmgr);
 						segNode.Attributes["StartPosition"].Value = trackLength.ToString();
 						match = true;
 						XmlNode copySegNode = xmlDoc.ImportNode(segNode, true);
@@ -1174,7 +1169,7 @@ namespace GarleVik
 						bExit = true;
 						break;
 					case TransferState.ERROR_STATE:
-						object transferError = (int)0;
+						object transferError = 0;
 						try
 						{
 							m_iXfrQueue.GetXfrItemProperty(token, "errorcode", out transferError);
@@ -1219,7 +1214,7 @@ namespace GarleVik
 		public void SetAppServerLog(IAppServer appServer)
 		{
 			m_logger = appServer.CreateLog("MelletorBinService");
-			if ((object) m_logger == null) 
+			if (m_logger == null) 
 			{
 				LogMessage(EntryPtMsgType.ERROR_MSG, "CreateLog for MelletorBin failed. returned null");
 			}
@@ -1233,7 +1228,7 @@ namespace GarleVik
 		public void SetMediaManager(IAppServer appServer)
 		{
 			m_iMediaMgr = appServer.CreateMediaMgr("MelletorBinService");
-			if ((object) m_iMediaMgr == null) 
+			if (m_iMediaMgr == null) 
 			{
 				LogMessageAndThrowException("CreateMediaMgr for MelletorBin failed. returned null");
 			}

@@ -45,7 +45,7 @@ namespace MelletorBin.Tests
 				Assert.True(TestService.WaitUntil(() => Directory.Exists(program) && ! Directory.Exists(Path.Combine(t.SourceBin, "Promo"))));
 
 				XmlDocument doc = new XmlDocument();
-				doc.Load(Path.Combine(program, "asset.xml"));
+				doc.Load(Path.Combine(program, MediaMgrClass.AssetXmlFile));
 				XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
 				nsmgr.AddNamespace("ns", "PdrDB__1.0");
 				XmlElement movie = (XmlElement) doc.SelectSingleNode("//ns:Movie", nsmgr);
@@ -74,7 +74,7 @@ namespace MelletorBin.Tests
 				string tooLong = t.WriteFile("Long.edl", "# TYPE = EDL\r\n# file1 = Short.mpg\r\n" + Edit(1, 0, 60));
 				t.WriteFile("Scene03.mpg", new string('x', 100));
 				string again = t.WriteFile("Again.edl", "# TYPE = EDL\r\n# file1 = Scene03.mpg\r\n" + Edit(1, 0, 10));
-				new MediaMgrClass("NTSC").CreateAssetFromXml("edl/cmf//local/" + t.DestBin + "/Again", "<XML/>");
+				new MediaMgrClass("NTSC").CreateAssetFromXml(MediaMgrClass.UmlPrefix + t.DestBin + "/Again", "<XML/>");
 
 				foreach (string edl in new string[] {notEdl, tooLong, again})
 				{
@@ -84,7 +84,7 @@ namespace MelletorBin.Tests
 				Assert.False(Directory.Exists(t.AssetFolder("default", "Notes")));
 				Assert.False(Directory.Exists(t.AssetFolder("default", "Long")));
 				Assert.False(Directory.Exists(t.AssetFolder("default_Temp", "Short")));
-				Assert.Equal(new string[] {"asset.xml"}, Directory.GetFiles(t.AssetFolder("default", "Again")).Select(Path.GetFileName));
+				Assert.Equal(new string[] {MediaMgrClass.AssetXmlFile}, Directory.GetFiles(t.AssetFolder("default", "Again")).Select(Path.GetFileName));
 				Assert.False(Directory.Exists(t.AssetFolder("default_Temp", "Scene03")));
 			}
 		}
